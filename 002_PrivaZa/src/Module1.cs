@@ -127,11 +127,14 @@ internal partial class Module1
 	[DllImport("iTunesMobileDevice.dll", EntryPoint = "AMDeviceDisconnect")]
 	public unsafe static extern uint AMDeviceDisconnect(am_device* device);
 
+	[DllImport("iTunesMobileDevice.dll", EntryPoint = "AMDeviceNotificationSubscribe")]
+	public unsafe static extern uint AMDeviceNotificationSubscribe(DeviceNotificationCallback callback, uint unused0, uint unused1, uint unused2, void** notification);
+
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* _getFiberPtrId();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void _amsg_exit(int p0);
@@ -140,132 +143,137 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void __security_init_cookie();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void Sleep(uint p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void ThrowModuleLoadException(string p0, Exception p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void ThrowModuleLoadException(string p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void TerminateModuleLoad();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void ThrowModuleLoadFailure(Exception p0, Exception p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcm90.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void RegisterModuleUninitializer(EventHandler p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void _cexit();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* @new(uint p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", EntryPoint = "free", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void delete(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* _encode_pointer(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* _decode_pointer(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* _encoded_null();
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern int toupper(int p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int strcmp(sbyte* p0, sbyte* p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void free(void* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint strlen(sbyte* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* strcat(sbyte* p0, sbyte* p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* strcpy(sbyte* p0, sbyte* p1);
 
+	[DllImport("libsqlite3.so.0", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int sqlite3_open(sbyte* p0, sqlite3** p1);
 
+	[DllImport("libsqlite3.so.0", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int sqlite3_close(sqlite3* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* malloc(uint p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
 
+	[DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern byte CFStringGetCString(__CFString* p0, sbyte* p1, int p2, uint p3);
 
+	[DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int CFStringGetLength(__CFString* p0);
 
+	[DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void CFRelease(void* p0);
@@ -278,42 +286,42 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern __CFString* CFStringCreateWithCString(__CFAllocator* p0, sbyte* p1, uint p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int _wmkdir(char* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int _mkdir(sbyte* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int strncmp(sbyte* p0, sbyte* p1, uint p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint fread(void* p0, uint p1, uint p2, _iobuf* p3);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int _wremove(char* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int fclose(_iobuf* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint fwrite(void* p0, uint p1, uint p2, _iobuf* p3);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern _iobuf* _wfopen(char* p0, char* p1);
@@ -322,7 +330,7 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int _wclosedir(_WDIR* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int wcscmp(char* p0, char* p1);
@@ -335,101 +343,108 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern _WDIR* _wopendir(char* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("msvcrt.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int _wstat64(char* p0, _stat64* p1);
 
+	[DllImport("CoreFoundation.dll", CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern __CFString* __CFStringMakeConstantString(sbyte* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int atoi(sbyte* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* memset(void* p0, int p1, uint p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void* memcpy(void* p0, void* p1, uint p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("user32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int ShowWindow(HWND__* p0, int p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libid3-3.8.so.3", EntryPoint = "_Z13ID3_GetStringPK9ID3_Frame11ID3_FieldID", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* ID3_GetString(ID3_Frame* p0, ID3_FieldID p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport("libid3-3.8.so.3", EntryPoint = "_ZNK9ID3_Frame5GetIDEv", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern ID3_FrameID GetFrameId(ID3_Frame* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport("libid3-3.8.so.3", EntryPoint = "_ZN7ID3_Tag14CreateIteratorEv", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern ID3_Tag.Iterator* CreateTagIterator(ID3_Tag* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport("libid3-3.8.so.3", EntryPoint = "_ZN7ID3_Tag4LinkEPKct", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint LinkTag(ID3_Tag* p0, sbyte* p1, ushort p2);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport("libid3-3.8.so.3", EntryPoint = "_ZN7ID3_TagD1Ev", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void DestroyTag(ID3_Tag* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
+	[DllImport("libid3-3.8.so.3", EntryPoint = "_ZN7ID3_TagC1EPKc", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern ID3_Tag* CreateTag(ID3_Tag* p0, sbyte* p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libid3-3.8.so.3", CallingConvention = CallingConvention.Cdecl)]
+	public unsafe static extern ID3_Frame* ID3TagIterator_GetNext(ID3_Tag.Iterator* p0);
+
+	[DllImport("libid3-3.8.so.3", CallingConvention = CallingConvention.Cdecl)]
+	public unsafe static extern void ID3TagIterator_Delete(ID3_Tag.Iterator* p0);
+
+	[DllImport("libgpod.so.4", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public static extern long itdb_time_mac_to_host(long p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libglib-2.0.so.0", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern uint g_list_length(_GList* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libgpod.so.4", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern _Itdb_IpodInfo* itdb_device_get_ipod_info(_Itdb_Device* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libgpod.so.4", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern sbyte* itdb_info_get_ipod_model_name_string(Itdb_IpodModel p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libgpod.so.4", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void itdb_free(_Itdb_iTunesDB* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libglib-2.0.so.0", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern void g_error_free(_GError* p0);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+	[DllImport("libgpod.so.4", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern _Itdb_iTunesDB* itdb_parse_file(sbyte* p0, _GError** p1);
 
-	[DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+	[DllImport("kernel32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	public unsafe static extern int SetDllDirectoryW(char* p0);
@@ -798,13 +813,13 @@ internal partial class Module1
 
 	/// <summary>
 	/// Closes the SQLite handle and resets every cursor and ID field, so a later open starts from a
-	/// blank state. Offsets 56 and 60 hold a playlist and a track that the wrapper owns; they are
+	/// blank state. Offsets 80 and 88 hold a playlist and a track that the wrapper owns; they are
 	/// destroyed and freed with it.
 	/// </summary>
 	internal unsafe static void CloseDatabase(iPodDBWrapper* c)
 	{
-		sqlite3_close((sqlite3*)(*(int*)((byte*)c + 48)));
-		*(int*)((byte*)c + 48) = 0;
+		sqlite3_close(*(sqlite3**)((byte*)c + 72));
+		*(sqlite3**)((byte*)c + 72) = null;
 		*(int*)((byte*)c + 4) = 0;
 		*(int*)c = 0;
 		*((byte*)c + 40) = 0;
@@ -813,17 +828,17 @@ internal partial class Module1
 		*(long*)((byte*)c + 32) = 0L;
 		*(long*)((byte*)c + 16) = 0L;
 		*(long*)((byte*)c + 64) = 0L;
-		if (*(int*)((byte*)c + 56) != 0)
+		if (*(iPodPlaylist**)((byte*)c + 80) != null)
 		{
-			iPodPlaylist* ptr = (iPodPlaylist*)(*(int*)((byte*)c + 56));
+			iPodPlaylist* ptr = *(iPodPlaylist**)((byte*)c + 80);
 			if (ptr != null)
 			{
 				DestroyPlaylist(ptr, 1u);
 			}
 		}
-		if (*(int*)((byte*)c + 60) != 0)
+		if (*(iPodTrack**)((byte*)c + 88) != null)
 		{
-			iPodTrack* ptr2 = (iPodTrack*)(*(int*)((byte*)c + 60));
+			iPodTrack* ptr2 = *(iPodTrack**)((byte*)c + 88);
 			if (ptr2 != null)
 			{
 				DestroyTrack(ptr2, 1u);
@@ -895,8 +910,8 @@ internal partial class Module1
 	internal unsafe static iPodPlaylist* InitPlaylist(iPodPlaylist* c)
 	{
 		*(long*)c = 0L;
-		*(int*)((byte*)c + 8) = (int)malloc(1024u);
-		*(int*)((byte*)c + 12) = 0;
+		*(sbyte**)((byte*)c + 8) = (sbyte*)malloc(1024u);
+		*(int*)((byte*)c + 16) = 0;
 		return c;
 	}
 
@@ -907,14 +922,14 @@ internal partial class Module1
 	internal unsafe static void FreePlaylist(iPodPlaylist* c)
 	{
 		*(long*)c = 0L;
-		*(int*)((byte*)c + 12) = 0;
-		free((void*)(*(int*)((byte*)c + 8)));
-		*(int*)((byte*)c + 8) = 0;
+		*(int*)((byte*)c + 16) = 0;
+		free(*(void**)((byte*)c + 8));
+		*(void**)((byte*)c + 8) = null;
 	}
 
 	/// <summary>
 	/// Zeroes every scalar field, then gives the track eight 1024-byte string buffers at offsets
-	/// 104 to 132. Each one is released in FreeTrack.
+	/// 104 to 160. Each one is released in FreeTrack.
 	/// </summary>
 	internal unsafe static iPodTrack* InitTrack(iPodTrack* c)
 	{
@@ -934,14 +949,14 @@ internal partial class Module1
 		*(int*)((byte*)c + 8) = 0;
 		*(int*)((byte*)c + 88) = 0;
 		*(long*)((byte*)c + 96) = 0L;
-		*(int*)((byte*)c + 104) = (int)malloc(1024u);
-		*(int*)((byte*)c + 108) = (int)malloc(1024u);
-		*(int*)((byte*)c + 112) = (int)malloc(1024u);
-		*(int*)((byte*)c + 116) = (int)malloc(1024u);
-		*(int*)((byte*)c + 120) = (int)malloc(1024u);
-		*(int*)((byte*)c + 128) = (int)malloc(1024u);
-		*(int*)((byte*)c + 132) = (int)malloc(1024u);
-		*(int*)((byte*)c + 124) = (int)malloc(1024u);
+		*(sbyte**)((byte*)c + 104) = (sbyte*)malloc(1024u);
+		*(sbyte**)((byte*)c + 112) = (sbyte*)malloc(1024u);
+		*(sbyte**)((byte*)c + 120) = (sbyte*)malloc(1024u);
+		*(sbyte**)((byte*)c + 128) = (sbyte*)malloc(1024u);
+		*(sbyte**)((byte*)c + 136) = (sbyte*)malloc(1024u);
+		*(sbyte**)((byte*)c + 152) = (sbyte*)malloc(1024u);
+		*(sbyte**)((byte*)c + 160) = (sbyte*)malloc(1024u);
+		*(sbyte**)((byte*)c + 144) = (sbyte*)malloc(1024u);
 		return c;
 	}
 
@@ -967,23 +982,23 @@ internal partial class Module1
 		*(int*)((byte*)c + 8) = 0;
 		*(int*)((byte*)c + 88) = 0;
 		*(long*)((byte*)c + 96) = 0L;
-		free((void*)(*(int*)((byte*)c + 104)));
-		free((void*)(*(int*)((byte*)c + 108)));
-		free((void*)(*(int*)((byte*)c + 112)));
-		free((void*)(*(int*)((byte*)c + 116)));
-		free((void*)(*(int*)((byte*)c + 120)));
-		free((void*)(*(int*)((byte*)c + 128)));
-		free((void*)(*(int*)((byte*)c + 132)));
-		free((void*)(*(int*)((byte*)c + 124)));
-		*(int*)((byte*)c + 104) = 0;
-		*(int*)((byte*)c + 108) = 0;
-		*(int*)((byte*)c + 112) = 0;
-		*(int*)((byte*)c + 116) = 0;
-		*(int*)((byte*)c + 120) = 0;
+		free(*(void**)((byte*)c + 104));
+		free(*(void**)((byte*)c + 112));
+		free(*(void**)((byte*)c + 120));
+		free(*(void**)((byte*)c + 128));
+		free(*(void**)((byte*)c + 136));
+		free(*(void**)((byte*)c + 152));
+		free(*(void**)((byte*)c + 160));
+		free(*(void**)((byte*)c + 144));
+		*(void**)((byte*)c + 104) = null;
+		*(void**)((byte*)c + 112) = null;
+		*(void**)((byte*)c + 120) = null;
+		*(void**)((byte*)c + 128) = null;
+		*(void**)((byte*)c + 136) = null;
 		*(int*)((byte*)c + 8) = 0;
-		*(int*)((byte*)c + 128) = 0;
-		*(int*)((byte*)c + 132) = 0;
-		*(int*)((byte*)c + 124) = 0;
+		*(void**)((byte*)c + 152) = null;
+		*(void**)((byte*)c + 160) = null;
+		*(void**)((byte*)c + 144) = null;
 	}
 
 	/// <summary>
@@ -993,15 +1008,15 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void deviceNotificationCallback(am_device_notification_callback_info* info)
 	{
-		*(int*)mt = *(int*)info;
+		*(am_device**)mt = *(am_device**)info;
 		// Message code 1 runs the connect path. Code 2 tears down in a fixed order: first the
 		// notification proxy, then the other steps, each with its callback or knock suppressed.
 		// Any other code only records the device pointer.
-		if (*(int*)((byte*)info + 4) == 1)
+		if (*(int*)((byte*)info + 8) == 1)
 		{
 			bes((MobileDeviceWrapper*)mt);
 		}
-		else if (*(int*)((byte*)info + 4) == 2)
+		else if (*(int*)((byte*)info + 8) == 2)
 		{
 			ShutdownNotificationProxy((MobileDeviceWrapper*)mt);
 			bey((MobileDeviceWrapper*)mt, doKnock: false);
@@ -1026,7 +1041,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void RestartAfcConnection(MobileDeviceWrapper* c)
 	{
-		AFCConnectionClose((afc_connection*)(*(int*)((byte*)c + 40)));
+		AFCConnectionClose(*(afc_connection**)((byte*)c + 40));
 		bfa(c, fireCallback: false);
 		bes(c);
 	}
@@ -1064,13 +1079,13 @@ internal partial class Module1
 		{
 			if (IsAfcConnected(c))
 			{
-				AFCConnectionClose((afc_connection*)(*(int*)((byte*)c + 40)));
+				AFCConnectionClose(*(afc_connection**)((byte*)c + 40));
 				bfa(c, fireCallback: false);
 			}
-			AMDeviceDisconnect((am_device*)(*(int*)c));
-			AMDeviceStopSession((am_device*)(*(int*)c));
+			AMDeviceDisconnect(*(am_device**)c);
+			AMDeviceStopSession(*(am_device**)c);
 			*((byte*)c + 34) = 0;
-			*(int*)c = 0;
+			*(am_device**)c = null;
 			bey(c, doKnock: false);
 		}
 	}
@@ -1091,10 +1106,10 @@ internal partial class Module1
 	{
 		// A zero handle means no proxy is running. The handle is cleared after shutdown so a
 		// second call does not shut it down twice.
-		if (*(int*)((byte*)c + 44) != 0)
+		if (*(void**)((byte*)c + 48) != null)
 		{
-			AMDShutdownNotificationProxy((void*)(*(int*)((byte*)c + 44)));
-			*(int*)((byte*)c + 44) = 0;
+			AMDShutdownNotificationProxy(*(void**)((byte*)c + 48));
+			*(void**)((byte*)c + 48) = null;
 		}
 	}
 
@@ -1237,7 +1252,7 @@ internal partial class Module1
 	/// A second copy returns 0 at once without showing anything.
 	/// </summary>
 	[STAThread]
-	internal static int main(string[] args)
+	internal static int Main(string[] args)
 	{
 		int result = 0;
 		Process[] array = null;

@@ -1,0 +1,177 @@
+using System;
+using System.Runtime.InteropServices;
+using b;
+
+namespace b
+{
+    public static class Progress
+    {
+        public enum State
+        {
+            NotStarted,
+            Started,
+            Finished
+        }
+    }
+
+    public enum __enative_startup_state
+    {
+        __uninitialized,
+        __initializing,
+        __initialized
+    }
+
+    /// <summary>
+    /// The module's load context; its first field is the handle of the current load message.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    public struct LanguageSupport { }
+
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    public struct f { }
+
+    public class ThisModule { }
+}
+
+/// <summary>
+/// The C++ runtime's module state: start-up flags and counters, the lock, and the exit lists.
+/// </summary>
+internal partial class Module1
+{
+    internal static uint __native_dllmain_reason = uint.MaxValue;
+    internal static uint __native_vcclrit_reason = uint.MaxValue;
+    internal static __enative_startup_state __native_startup_state;
+    // df: the app domain's globals are set up; dh: the process' native globals are; dl: the C
+    // runtime must be shut down on exit; di: app domains that loaded the module.
+    internal static bool df;
+    internal static bool dh;
+    internal static bool dl;
+    internal static int di;
+    // The process exit list: du its first entry, dv one past its last, dt its capacity.
+    internal unsafe static delegate* <void>* du;
+    internal unsafe static delegate* <void>* dv;
+    internal static uint dt;
+    // The result of the last fetch from the phone library.
+    internal static int fr;
+
+    internal static bool bce()
+    {
+        return perAppDomainProgress != Progress.State.Finished;
+    }
+
+    internal static bool bcf()
+    {
+        return nativeProgress != Progress.State.Finished;
+    }
+
+    internal static void bch()
+    {
+        isDefaultDomain = true;
+    }
+
+    internal unsafe static void bcv(LanguageSupport* c)
+    {
+        if (AppDomain.CurrentDomain.IsDefaultAppDomain())
+        {
+            InitializeDefaultDomainStep(c);
+        }
+        perAppDomainProgress = Progress.State.Finished;
+        df = true;
+        initialized = 1;
+    }
+
+    internal unsafe static void bcy()
+    {
+        NativeExitCallback(null);
+    }
+
+    internal unsafe static void bdj(object lockObject)
+    {
+        lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
+    }
+
+    internal static object bdk()
+    {
+        ValueType handle = GetLockHandle();
+        return handle == null ? null : ((GCHandle)handle).Target;
+    }
+
+    internal unsafe static void bdl()
+    {
+        ValueType handle = GetLockHandle();
+        if (handle != null)
+        {
+            ((GCHandle)handle).Free();
+            lockHandle = null;
+        }
+    }
+
+    internal unsafe static void _app_exit_callback()
+    {
+        RunExitList(ref __onexitbegin_app_domain, ref __onexitend_app_domain);
+    }
+
+    internal unsafe static void _exit_callback()
+    {
+        RunExitList(ref du, ref dv);
+    }
+
+    /// <summary>
+    /// Calls the registered functions, the last registered first, then frees the list.
+    /// </summary>
+    private unsafe static void RunExitList(ref delegate* <void>* begin, ref delegate* <void>* end)
+    {
+        if (begin == null)
+        {
+            return;
+        }
+        for (delegate* <void>* p = end; p > begin; )
+        {
+            p--;
+            (*p)();
+        }
+        Marshal.FreeHGlobal((IntPtr)begin);
+        begin = null;
+        end = null;
+    }
+
+    /// <summary>
+    /// The SHA-1 block step: hashes the 64-byte block at offset 20 into the five state words and
+    /// empties the block.
+    /// </summary>
+    internal unsafe static void bgp(SHA1* c)
+    {
+        uint* h = (uint*)c;
+        byte* block = (byte*)c + 20;
+        uint* w = stackalloc uint[80];
+        for (int i = 0; i < 16; i++)
+        {
+            w[i] = (uint)(block[i * 4] << 24 | block[i * 4 + 1] << 16 | block[i * 4 + 2] << 8 | block[i * 4 + 3]);
+        }
+        for (int i = 16; i < 80; i++)
+        {
+            w[i] = RotateLeft(w[i - 3] ^ w[i - 8] ^ w[i - 14] ^ w[i - 16], 1);
+        }
+        uint a = h[0], b = h[1], c2 = h[2], d = h[3], e = h[4];
+        for (int i = 0; i < 80; i++)
+        {
+            uint k, fn;
+            if (i < 20) { fn = (b & c2) | (~b & d); k = 0x5A827999; }
+            else if (i < 40) { fn = b ^ c2 ^ d; k = 0x6ED9EBA1; }
+            else if (i < 60) { fn = (b & c2) | (b & d) | (c2 & d); k = 0x8F1BBCDC; }
+            else { fn = b ^ c2 ^ d; k = 0xCA62C1D6; }
+            uint t = RotateLeft(a, 5) + fn + e + k + w[i];
+            e = d;
+            d = c2;
+            c2 = RotateLeft(b, 30);
+            b = a;
+            a = t;
+        }
+        h[0] += a;
+        h[1] += b;
+        h[2] += c2;
+        h[3] += d;
+        h[4] += e;
+        *(int*)((byte*)c + 84) = 0;
+    }
+}
