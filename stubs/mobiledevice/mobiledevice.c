@@ -34,6 +34,7 @@ typedef void (*am_device_notification_callback)(am_device_notification_callback_
 typedef struct { char root[PATH_MAX]; } afc_connection;
 
 static am_device_notification_callback subscriber;
+static int watching;
 
 static int phone_present(const char *folder)
 {
@@ -43,10 +44,10 @@ static int phone_present(const char *folder)
 
 static void *watch_phone(void *unused)
 {
-    const char *folder = getenv("TUNEAID_PHONE");
     am_device *device = NULL;
     (void)unused;
     for (;;) {
+        const char *folder = getenv("TUNEAID_PHONE");
         int present = phone_present(folder);
         if (present && device == NULL) {
             am_device_notification_callback_info info;
@@ -72,10 +73,14 @@ unsigned int AMDeviceNotificationSubscribe(am_device_notification_callback callb
 {
     pthread_t thread;
     (void)unused0; (void)unused1; (void)unused2;
+    /* One watcher serves the latest subscriber. */
     subscriber = callback;
-    if (pthread_create(&thread, NULL, watch_phone, NULL) != 0)
-        return 1;
-    pthread_detach(thread);
+    if (!watching) {
+        if (pthread_create(&thread, NULL, watch_phone, NULL) != 0)
+            return 1;
+        pthread_detach(thread);
+        watching = 1;
+    }
     *notification = (void *)callback;
     return 0;
 }
@@ -140,7 +145,7 @@ unsigned int AMDeviceStartService(am_device *device, CFString *service, afc_conn
     if (strcmp(service->str, "com.apple.afc2") == 0)
         snprintf(afc->root, PATH_MAX, "%s", device->root);
     else if (strcmp(service->str, "com.apple.afc") == 0)
-        snprintf(afc->root, PATH_MAX, "%s/private/var/mobile/Media", device->root);
+        snprintf(afc->root, PATH_MAX, "%.4000s/private/var/mobile/Media", device->root);
     else {
         free(afc);
         return 1;
