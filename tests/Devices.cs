@@ -46,7 +46,7 @@ static unsafe class Devices
         if (Directory.Exists(Phone))
         {
             Directory.Delete(Phone, true);
-            WaitFor(() => !handler.isiPhoneOrTouch && handler.iPDB == null);
+            WaitFor(() => !handler.isiPhoneOrTouch && handler.iPDB == null && handler.taWin.lblDevice.Text == "No device");
         }
     }
 

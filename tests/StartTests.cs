@@ -22,7 +22,7 @@ public class StartTests
         var dialog = Answer(DialogResult.OK, d => d.Controls.OfType<CheckBox>().Single().Checked = true);
         handler.runAfterSarting();
 
-        Assert.Contains("No device detected", dialog.Result);
+        Assert.Contains("No device detected", dialog.Result[0]);
         Assert.Equal("No device", handler.taWin.lblDevice.Text);
         Assert.True(handler.dontShowAgainNoDeviceDetected);
         Assert.Equal(DialogResult.Ignore, handler.openDialogWin(0, null));

@@ -14,7 +14,7 @@ using TuneAid;
 static class TestSupport
 {
     public static string AppData => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TuneAid");
-    public static string Data => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+    public static string Data => Path.Combine(Path.GetDirectoryName(typeof(TestSupport).Assembly.Location), "data");
 
     /// <summary>
     /// A handler with no settings or logs from an earlier test, its window ready for the calls
@@ -44,33 +44,48 @@ static class TestSupport
     public static void WaitForThread(Thread thread) => WaitFor(() => !thread.IsAlive, 60);
 
     /// <summary>
-    /// Answers the next modal dialog with result and gives the text it showed; before lets the
-    /// user act on it first.
+    /// Answers the modal dialogs the window opens, one after the other, as a user does, and gives
+    /// the text each showed; an action may act on a dialog first.
     /// </summary>
-    public static Task<string> Answer(DialogResult result, Action<Form> before = null)
+    public static Task<string[]> Answers(params object[] answers)
     {
         return Task.Run(() =>
         {
-            for (int i = 0; i < 600; i++)
+            string[] texts = new string[answers.Count(a => a is DialogResult)];
+            Action<Form> before = null;
+            int answered = 0;
+            foreach (object answer in answers)
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
-                if (dialog != null)
+                if (answer is Action<Form> action)
                 {
-                    string text = null;
-                    dialog.Invoke(new Action(() =>
-                    {
-                        text = string.Join("\n", dialog.Controls.Cast<Control>().Select(c => c.Text)) + "\n" + dialog.Text;
-                        before?.Invoke(dialog);
-                        dialog.DialogResult = result;
-                    }));
-                    Thread.Sleep(100);
-                    return text;
+                    before = action;
+                    continue;
                 }
-                Thread.Sleep(50);
+                Form dialog = null;
+                for (int i = 0; i < 1200 && dialog == null; i++)
+                {
+                    Thread.Sleep(50);
+                    dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
+                }
+                if (dialog == null)
+                    break;
+                Action<Form> act = before;
+                dialog.Invoke(new Action(() =>
+                {
+                    texts[answered] = string.Join("\n", dialog.Controls.Cast<Control>().Select(c => c.Text)) + "\n" + dialog.Text;
+                    act?.Invoke(dialog);
+                    dialog.DialogResult = (DialogResult)answer;
+                }));
+                for (int i = 0; i < 200 && dialog.Visible && !dialog.IsDisposed; i++)
+                    Thread.Sleep(50);
+                answered++;
+                before = null;
             }
-            return null;
+            return texts;
         });
     }
+
+    public static Task<string[]> Answer(DialogResult result, Action<Form> before = null) => before == null ? Answers(result) : Answers(before, result);
 
     public static void Sqlite(string database, string sql)
     {
