@@ -22,7 +22,7 @@ static unsafe class Devices
     /// (from 1) is "Song i" by "Artist i%2" on "Album i%2", in the library and, for the first
     /// two, in the playlist "Favourites" in reverse order.
     /// </summary>
-    public static void AttachPhone(int tracks, string mediaRoot = "private/var/mobile/Media", bool library = true, bool iTunesDB = false)
+    public static void AttachPhone(int tracks, string mediaRoot = "private/var/mobile/Media", bool library = true, bool iTunesDB = false, Action<string> alter = null)
     {
         string phone = Phone + ".new";
         if (Directory.Exists(phone))
@@ -38,6 +38,7 @@ static unsafe class Devices
             WriteiTunesDB(Path.Combine(media, "iTunes_Control", "iTunes", "iTunesDB"), tracks);
         else if (library)
             WriteLibrary(itlp, tracks);
+        alter?.Invoke(media);
         Directory.Move(phone, Phone);
     }
 
