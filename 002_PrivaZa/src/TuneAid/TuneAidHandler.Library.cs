@@ -51,7 +51,7 @@ namespace TuneAid
         public bool isiPodDrive(string drive)
         {
             string tmpLetter = drive.Substring(0, 1).ToUpper();
-            string tmpPath = tmpLetter + ":" + "\\iPod_Control\\iTunes\\iTunesDB";
+            string tmpPath = tmpLetter + ":" + "\\iPod_Control\\iTunes\\iTunesDB".Replace('\\', Path.DirectorySeparatorChar);
 
             if (File.Exists(tmpPath))
             {

@@ -832,7 +832,7 @@ namespace TuneAid
 
             if (!isiPhoneOrTouch)
             {
-                driveRootDir = driveLetter + ":" + "\\iPod_Control\\Music";
+                driveRootDir = driveLetter + ":" + "\\iPod_Control\\Music".Replace('\\', Path.DirectorySeparatorChar);
                 filesArray = Directory.GetFiles(driveRootDir, "*.*", SearchOption.AllDirectories);
 
                 setProgressBarMax(filesArray.Length);
@@ -2426,7 +2426,7 @@ namespace TuneAid
                                 // In direct mode iTunes gets the file on the player drive itself.
                                 // "E" plus "/iPod_Control/Music/F01/X.mp3" gives
                                 // "E:\iPod_Control\Music\F01\X.mp3".
-                                driver = driveLetter + ":" + trackPath.Replace("/", "\\");
+                                driver = driveLetter + ":" + trackPath.Replace('/', Path.DirectorySeparatorChar);
                             }
 
                             if (isCopyToITunesOrFolderWanted)
@@ -2560,7 +2560,7 @@ namespace TuneAid
 
                                     try
                                     {
-                                        sourcePath = driveLetter + ":" + trackPath.Replace("/", "\\");
+                                        sourcePath = driveLetter + ":" + trackPath.Replace('/', Path.DirectorySeparatorChar);
                                         
                                         if (File.Exists(sourcePath))
                                         {

@@ -89,8 +89,8 @@ namespace TuneAid
             {
                 handler.parseiTunesDB();
             }
-            displayDeviceInfos();
             setCopyingStatus("");
+            displayDeviceInfos();
         }
 
         public void unloadDevice()
