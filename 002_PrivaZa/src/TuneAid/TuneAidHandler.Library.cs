@@ -163,8 +163,8 @@ namespace TuneAid
         }
 
         /// <summary>
-        /// Parses the iTunesDB copied from a phone, or the one on a drive-mounted player, into
-        /// iTDB, then reads its playlists and tracks and the player's model.
+        /// Parses the iTunesDB copied from a phone or from a drive-mounted player into iTDB, then
+        /// reads its playlists and tracks and the player's model.
         /// </summary>
         public bool parseiTunesDB()
         {
@@ -179,15 +179,21 @@ namespace TuneAid
                 }
 
                 _GError* gError = null;
-                string tmpFilePath = isiPhoneOrTouch ? tmpiTunesDBFilePath : iPodDBFilePath;
 
-                if (!File.Exists(tmpFilePath))
+                // A player's iTunesDB is read from a copy in the temp folder, as a phone's is.
+                if (!isiPhoneOrTouch && File.Exists(iPodDBFilePath))
+                {
+                    tmpiTunesDBFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+                    File.Copy(iPodDBFilePath, tmpiTunesDBFilePath, true);
+                }
+
+                if (!File.Exists(tmpiTunesDBFilePath))
                 {
                     errorOccured("iPod Library Corrupted", "TuneAid couldn't find the iPod's library file.", "Parse iTunesDB", "iTunesDB file not found", true, false);
                     return false;
                 }
 
-                iTDB = Module1.itdb_parse_file(convertStringToUTF8Chars(Path.GetFullPath(tmpFilePath)), &gError);
+                iTDB = Module1.itdb_parse_file(convertStringToUTF8Chars(Path.GetFullPath(tmpiTunesDBFilePath)), &gError);
 
                 if (iTDB == null)
                 {
