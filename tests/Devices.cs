@@ -133,8 +133,8 @@ INSERT INTO item_to_container VALUES (1002, 200, 0, 0), (1001, 200, 1, 1);
             itdb_playlist_add_track(master, track, -1);
             added[i] = track;
         }
-        itdb_playlist_add_track(favourites, added[2], -1);
-        itdb_playlist_add_track(favourites, added[1], -1);
+        for (int i = Math.Min(2, tracks); i >= 1; i--)
+            itdb_playlist_add_track(favourites, added[i], -1);
         Directory.CreateDirectory(Path.GetDirectoryName(file));
         _GError* error = null;
         fixed (byte* name = Encoding.UTF8.GetBytes(file + "\0"))

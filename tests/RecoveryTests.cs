@@ -1,0 +1,54 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using TuneAid;
+using Xunit;
+using static TestSupport;
+
+public class RecoveryTests
+{
+    [Fact]
+    public void HardRecoveryListsTheFilesWithTheirTagsAndCopiesThem()
+    {
+        TuneAidHandler handler = NewHandler();
+        Devices.MakePlayer(0);
+        string music = Path.Combine("E:", "iPod_Control", "Music", "F00");
+        foreach (string file in new[] { "one.mp3", "two.mp3", "untagged.mp3" })
+            File.Copy(Path.Combine(Data, file), Path.Combine(music, file));
+        Assert.True(handler.isiPodDrive("E"));
+
+        handler.dontShowAgainNoDeviceDetected = true;
+        handler.taWin.Show();
+        handler.taWin.Controls.OfType<Button>().Single(b => b.Text == "Hard Recovery").PerformClick();
+        WaitForThread(handler.trdRead);
+
+        Assert.True(handler.recoveryMode);
+        Assert.Equal("Finished", handler.taWin.lblCopyingStatus.Text);
+        Assert.Equal(3, handler.totalTracks);
+        DataTable tracks = handler.taData.Tables["DeviceTracks"];
+        DataRow one = tracks.Select("path = ':iPod_Control:Music:F00:one.mp3'")[0];
+        Assert.Equal("First Song", one["name"]);
+        Assert.Equal("The Band", one["artist"]);
+        Assert.Equal("The Album", one["album"]);
+        Assert.Equal("nice", one["comment"]);
+        Assert.Equal(3L, one["trackNumber"]);
+        Assert.Equal(6144L, one["size"]);
+        Assert.Equal("MP3", one["fileType"]);
+        DataRow untagged = tracks.Select("path = ':iPod_Control:Music:F00:untagged.mp3'")[0];
+        Assert.Equal("untagged", untagged["name"]);
+        Assert.Equal(DBNull.Value, untagged["artist"]);
+
+        handler.copyTracksType = 1;
+        handler.destinationFolder = NewFolder("recovered");
+        var disk = Answer(DialogResult.Yes);
+        handler.startThreadCopyTracks();
+        WaitForThread(handler.trdCopy);
+        Assert.Equal("Finished", handler.taWin.lblCopyingStatus.Text);
+        Assert.Equal(3, handler.tracksCopyCount);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Data, "one.mp3")), File.ReadAllBytes(Path.Combine(handler.destinationFolder, "The Band", "The Album", "First Song.mp3")));
+        Assert.True(File.Exists(Path.Combine(handler.destinationFolder, "Unknown Artist", "Unknown Album", "untagged.mp3")));
+        handler.Dispose();
+    }
+}
