@@ -32,7 +32,7 @@ hosts() {
 }
 
 export MONO_IOMAP=all
-itunes="$root/stubs/iTunes/bin/Release/net48/iTunes.exe"
+itunes="$root/stubs/iTunes/bin/Release/net48/iTunesStandIn.exe"
 
 case "${1:-}" in
     test)
@@ -40,7 +40,7 @@ case "${1:-}" in
         build
         display
         hosts
-        export TUNEAID_ITUNES="$itunes" TUNEAID_SERVER="$root/stubs/servers/server.py" TUNEAID_BIN="$root/002_PrivaZa/bin/Release/net48"
+        export TUNEAID_ITUNES="$(dirname "$itunes")" TUNEAID_SERVER="$root/stubs/servers/server.py" TUNEAID_BIN="$root/002_PrivaZa/bin/Release/net48"
         export TUNEAID_PHONE="${TMPDIR:-/tmp}/tuneaid-tests/phone/iPhone"
         mkdir -p "${TMPDIR:-/tmp}/tuneaid-tests"
         cd "${TMPDIR:-/tmp}/tuneaid-tests"

@@ -1,6 +1,6 @@
 // Stand-in for the iTunes program: a process named iTunes that shows the library it shares with
 // the iTunesLib stand-in, and the preference to copy added files into its media folder.
-// "iTunes.exe --install" does what its installer does: it records the install folder in the
+// "iTunesStandIn.exe --install" does what its installer does: it records the install folder in the
 // registry and writes the preferences on first install.
 using System;
 using System.Data;

@@ -42,6 +42,24 @@ static int phone_present(const char *folder)
     return folder != NULL && stat(folder, &st) == 0 && S_ISDIR(st.st_mode);
 }
 
+/* Each notification is delivered on a short-lived thread, so that no thread of the library stays
+ * bound to the caller's runtime. */
+static void *deliver(void *info)
+{
+    subscriber((am_device_notification_callback_info *)info);
+    return NULL;
+}
+
+static void notify(am_device *device, unsigned int msg)
+{
+    am_device_notification_callback_info info;
+    pthread_t thread;
+    info.dev = device;
+    info.msg = msg;
+    if (pthread_create(&thread, NULL, deliver, &info) == 0)
+        pthread_join(thread, NULL);
+}
+
 static void *watch_phone(void *unused)
 {
     am_device *device = NULL;
@@ -50,17 +68,11 @@ static void *watch_phone(void *unused)
         const char *folder = getenv("TUNEAID_PHONE");
         int present = phone_present(folder);
         if (present && device == NULL) {
-            am_device_notification_callback_info info;
             device = calloc(1, sizeof(am_device));
             strncpy(device->root, folder, PATH_MAX - 1);
-            info.dev = device;
-            info.msg = 1;
-            subscriber(&info);
+            notify(device, 1);
         } else if (!present && device != NULL) {
-            am_device_notification_callback_info info;
-            info.dev = device;
-            info.msg = 2;
-            subscriber(&info);
+            notify(device, 2);
             device = NULL;
         }
         usleep(300000);
