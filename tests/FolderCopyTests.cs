@@ -121,17 +121,17 @@ public class FolderCopyTests
     [Fact]
     public void StopEndsTheCopy()
     {
-        TuneAidHandler handler = PlayerHandler(3, 0);
-        Directory.CreateDirectory(Path.GetDirectoryName(Song(handler, 2)));
-        File.WriteAllText(Song(handler, 2), "already there");
+        TuneAidHandler handler = PlayerHandler(3, 1);
+        var dialogs = Answers(new Action<Form>(d => handler.trdCopyAbort = true), DialogResult.Yes);
+        handler.startThreadCopyTracks();
+        WaitForThread(handler.trdCopy);
 
-        // The second track waits on the "file exists" dialog when Stop is pressed.
-        Copy(handler, new Action<Form>(d => handler.trdCopyAbort = true), DialogResult.Ignore);
-
-        Assert.True(handler.trdCopyAbort == false);
+        // Stop was pressed while the disk space warning was open.
+        Assert.Contains("Disk Space Warning", dialogs.Result[0]);
+        Assert.False(handler.trdCopyAbort);
         Assert.Equal("Stopped", handler.taWin.lblCopyingStatus.Text);
-        Assert.Equal(1, handler.tracksCopyCount);
-        Assert.False(File.Exists(Song(handler, 3)));
+        Assert.Equal(0, handler.tracksCopyCount);
+        Assert.False(File.Exists(Song(handler, 1)));
         handler.Dispose();
     }
 }

@@ -49,10 +49,13 @@ public class StartTests
         // The start command runs TuneAid.exe with the runtime named TuneAid.
         string exe = Path.Combine(Environment.GetEnvironmentVariable("TUNEAID_BIN"), "TuneAid.exe");
         string runtime = Path.Combine(Environment.GetEnvironmentVariable("TUNEAID_BIN"), "TuneAid");
+        if (Directory.Exists(AppData))
+            Directory.Delete(AppData, true);
         Process first = Process.Start(new ProcessStartInfo(runtime, "\"" + exe + "\"") { UseShellExecute = false });
         try
         {
-            WaitFor(() => Process.GetProcessesByName("TuneAid").Length == 1);
+            // The first start has passed its check once it writes its settings.
+            WaitFor(() => File.Exists(Path.Combine(AppData, "settings.conf")), 60);
             Process second = Process.Start(new ProcessStartInfo(runtime, "\"" + exe + "\"") { UseShellExecute = false });
             Assert.True(second.WaitForExit(30000));
             Assert.Equal(0, second.ExitCode);
