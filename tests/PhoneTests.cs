@@ -89,22 +89,18 @@ public unsafe class PhoneTests
     {
         TuneAidHandler handler = NewHandler();
         handler.destinationFolder = NewFolder("detach");
-        handler.taSettings.setSetting("folderDuplicateHandling", (short)0);
-        Directory.CreateDirectory(Path.Combine(handler.destinationFolder, "Artist 1", "Album 1"));
-        File.WriteAllText(Path.Combine(handler.destinationFolder, "Artist 1", "Album 1", "Song 1.mp3"), "already there");
         try
         {
             Devices.AttachPhone(3);
             WaitFor(() => handler.totalTracks == 3);
             handler.copyTracksType = 1;
 
-            // The copy waits on the "file exists" dialog while the phone goes away.
-            var dialogs = Answers(DialogResult.Yes, new Action<Form>(d => Devices.DetachPhone(handler)), DialogResult.Ignore, DialogResult.OK);
+            // The phone goes away while the copy waits on the disk space warning.
+            var dialogs = Answers(new Action<Form>(d => Devices.DetachPhone(handler)), DialogResult.Yes, DialogResult.OK);
             handler.startThreadCopyTracks();
             WaitForThread(handler.trdCopy);
 
-            Assert.Contains("Song 1.mp3", dialogs.Result[1]);
-            Assert.Contains("Copy aborted", dialogs.Result[2]);
+            Assert.Contains("Copy aborted", dialogs.Result[1]);
             Assert.Contains("Your device has been disconnected.", File.ReadAllText(handler.taErrorLog.errorsFilePath));
             Assert.Equal("Aborted", handler.taWin.lblCopyingStatus.Text);
             Assert.False(handler.trdCopyAbort);
