@@ -92,7 +92,7 @@ public class FolderCopyTests
         }
         string[] dialogs = Copy(handler, DialogResult.Ignore, DialogResult.Retry, DialogResult.Cancel);
 
-        Assert.Contains("Song 1.mp3", dialogs[1]);
+        Assert.Contains("This file already exists", dialogs[1]);
         Assert.Equal(13, new FileInfo(Song(handler, 1)).Length);
         Assert.Equal(6144, new FileInfo(Song(handler, 2, "Song 2 1")).Length);
         Assert.False(File.Exists(Song(handler, 3, "Song 3 1")));
