@@ -38,6 +38,19 @@ public unsafe class PhoneTests
         }
         Assert.Equal("No device", handler.taWin.lblDevice.Text);
         Assert.Empty(handler.taData.Tables["DeviceTracks"].Rows);
+
+        // Attached again, the list shows the playlists' names.
+        try
+        {
+            Devices.AttachPhone(3, root);
+            WaitFor(() => handler.totalTracks == 3);
+            ListBox playlists = handler.taWin.lstPlaylists;
+            Assert.Equal(new[] { "Library", "Favourites" }, playlists.Items.Cast<object>().Select(playlists.GetItemText));
+        }
+        finally
+        {
+            Devices.DetachPhone(handler);
+        }
         handler.Dispose();
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows.Forms;
 using TuneAid;
 using Xunit;
@@ -17,6 +18,10 @@ public class RecoveryTests
         string music = Path.Combine("E:", "iPod_Control", "Music", "F00");
         foreach (string file in new[] { "one.mp3", "two.mp3", "untagged.mp3" })
             File.Copy(Path.Combine(Data, file), Path.Combine(music, file));
+        // An ID3v2.3 tag whose title is ISO-8859-1 text, before the untagged file's audio.
+        byte[] title = Encoding.GetEncoding("ISO-8859-1").GetBytes("\0Café du Nord");
+        byte[] tag = Encoding.ASCII.GetBytes("ID3\x03\0\0\0\0\0" + (char)(10 + title.Length) + "TIT2\0\0\0" + (char)title.Length + "\0\0");
+        File.WriteAllBytes(Path.Combine(music, "latin.mp3"), tag.Concat(title).Concat(File.ReadAllBytes(Path.Combine(Data, "untagged.mp3"))).ToArray());
         Assert.True(handler.isiPodDrive("E"));
 
         handler.dontShowAgainNoDeviceDetected = true;
@@ -26,7 +31,7 @@ public class RecoveryTests
 
         Assert.True(handler.recoveryMode);
         Assert.Equal("Finished", handler.taWin.lblCopyingStatus.Text);
-        Assert.Equal(3, handler.totalTracks);
+        Assert.Equal(4, handler.totalTracks);
         DataTable tracks = handler.taData.Tables["DeviceTracks"];
         DataRow one = tracks.Select("path = ':iPod_Control:Music:F00:one.mp3'")[0];
         Assert.Equal("First Song", one["name"]);
@@ -39,16 +44,18 @@ public class RecoveryTests
         DataRow untagged = tracks.Select("path = ':iPod_Control:Music:F00:untagged.mp3'")[0];
         Assert.Equal("untagged", untagged["name"]);
         Assert.Equal(DBNull.Value, untagged["artist"]);
+        Assert.Equal("Café du Nord", tracks.Select("path = ':iPod_Control:Music:F00:latin.mp3'")[0]["name"]);
 
         handler.copyTracksType = 1;
         handler.destinationFolder = NewFolder("recovered");
-        var disk = Answer(DialogResult.Yes);
+        // A recovery copy checks no disk space, so no dialog opens.
         handler.startThreadCopyTracks();
         WaitForThread(handler.trdCopy);
         Assert.Equal("Finished", handler.taWin.lblCopyingStatus.Text);
-        Assert.Equal(3, handler.tracksCopyCount);
+        Assert.Equal(4, handler.tracksCopyCount);
         Assert.Equal(File.ReadAllBytes(Path.Combine(Data, "one.mp3")), File.ReadAllBytes(Path.Combine(handler.destinationFolder, "The Band", "The Album", "First Song.mp3")));
         Assert.True(File.Exists(Path.Combine(handler.destinationFolder, "Unknown Artist", "Unknown Album", "untagged.mp3")));
+        Assert.True(File.Exists(Path.Combine(handler.destinationFolder, "Unknown Artist", "Unknown Album", "Café du Nord.mp3")));
         handler.Dispose();
     }
 }

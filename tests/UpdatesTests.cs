@@ -33,7 +33,7 @@ public class UpdatesTests : IDisposable
     }
 
     [Fact]
-    public void NewerVersionOpensTheUpdateWindowAndTheSameDoesNot()
+    public void ThreeChecksInARowAreAnsweredNewerSameAndUpToDateWhenAsked()
     {
         StartServer("3.4");
         TuneAidHandler handler = NewHandler();
@@ -47,6 +47,11 @@ public class UpdatesTests : IDisposable
         handler.checkVersion(false);
         Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.Modal);
         Assert.False(File.Exists(handler.taErrorLog.errorsFilePath));
+
+        // The third request to the server; the box says "TuneAid is up to date.".
+        var upToDate = Answer(DialogResult.OK);
+        handler.checkVersion(true);
+        Assert.Equal("OK\nCheck for updates", upToDate.Result[0]);
         handler.Dispose();
     }
 

@@ -187,7 +187,7 @@ namespace PrivaZa
             }
             try
             {
-                WebResponse rsp = req.GetResponse();
+                using WebResponse rsp = req.GetResponse();
                 if (rsp == null) return null;
                 StreamReader rspStr = new StreamReader(rsp.GetResponseStream());
                 return rspStr.ReadToEnd().Trim();

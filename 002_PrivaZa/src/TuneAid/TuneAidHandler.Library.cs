@@ -331,7 +331,8 @@ namespace TuneAid
                 while ((frame = Module1.ID3TagIterator_GetNext(iterator)) != null)
                 {
                     text = Module1.ID3_GetString(frame, ID3_FieldID.ID3FN_TEXT);
-                    string value = convertUTF8CharsToString(text);
+                    // id3lib hands the text out in ISO-8859-1.
+                    string value = text == null ? "" : new string(text, 0, (int)NativeAPIWrapper.strlen(text), Encoding.GetEncoding("ISO-8859-1"));
 
                     switch (Module1.GetFrameId(frame))
                     {

@@ -111,6 +111,7 @@ namespace TuneAid
             lblDevice.Text = (handler.detectedDevice + " " + handler.iPodModel).Trim();
             lblInfos.Text = handler.totalTracks + " tracks";
             tracksGrid.DataSource = handler.taData.Tables["DeviceTracks"];
+            lstPlaylists.DisplayMember = "name";
             lstPlaylists.DataSource = handler.taData.Tables["DevicePlaylists"];
         }
 
