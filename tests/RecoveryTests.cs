@@ -58,4 +58,20 @@ public class RecoveryTests
         Assert.True(File.Exists(Path.Combine(handler.destinationFolder, "Unknown Artist", "Unknown Album", "Café du Nord.mp3")));
         handler.Dispose();
     }
+
+    [Fact]
+    public void HardRecoveryWithNoPlayerIsReported()
+    {
+        TuneAidHandler handler = NewHandler();
+        handler.dontShowAgainNoDeviceDetected = true;
+        handler.taWin.Show();
+        var shown = Answer(DialogResult.OK);
+        handler.taWin.Controls.OfType<Button>().Single(b => b.Text == "Hard Recovery").PerformClick();
+        WaitForThread(handler.trdRead);
+
+        // The box titled "Hard Recovery" says "TuneAid couldn't read the music files of your iPod.".
+        Assert.Equal("OK\nHard Recovery", shown.Result[0]);
+        Assert.NotEqual("Finished", handler.taWin.lblCopyingStatus.Text);
+        handler.Dispose();
+    }
 }

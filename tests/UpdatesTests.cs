@@ -69,13 +69,13 @@ public class UpdatesTests : IDisposable
     {
         StartServer("3.3");
         TuneAidHandler handler = NewHandler();
-        handler.errorOccured("Report title", "Report message", "Report context", "Report details", true, true);
+        handler.errorOccured("R&B title + 100%", "Report message", "Report context", "Report details", true, true);
 
         XmlDocument report = new XmlDocument();
         report.Load(Path.Combine(data, "reports", "report-1.xml"));
         Assert.Equal("TuneAid", report.SelectSingleNode("//PrivaZa/product").InnerText);
         Assert.Equal("3.3", report.SelectSingleNode("//PrivaZa/version").InnerText);
-        Assert.Equal("Report title", report.SelectSingleNode("//PrivaZa/errors/error/title").InnerText);
+        Assert.Equal("R&B title + 100%", report.SelectSingleNode("//PrivaZa/errors/error/title").InnerText);
         Assert.Equal("Report context : Report details", report.SelectSingleNode("//PrivaZa/errors/error/system_error").InnerText);
         handler.Dispose();
     }

@@ -814,7 +814,7 @@ internal partial class Module1
 	/// <summary>
 	/// Closes the SQLite handle and resets every cursor and ID field, so a later open starts from a
 	/// blank state. Offsets 80 and 88 hold a playlist and a track that the wrapper owns; they are
-	/// destroyed and freed with it.
+	/// destroyed and freed with it, and both slots are cleared.
 	/// </summary>
 	internal unsafe static void CloseDatabase(iPodDBWrapper* c)
 	{
@@ -835,6 +835,7 @@ internal partial class Module1
 			{
 				DestroyPlaylist(ptr, 1u);
 			}
+			*(iPodPlaylist**)((byte*)c + 80) = null;
 		}
 		if (*(iPodTrack**)((byte*)c + 88) != null)
 		{
@@ -843,6 +844,7 @@ internal partial class Module1
 			{
 				DestroyTrack(ptr2, 1u);
 			}
+			*(iPodTrack**)((byte*)c + 88) = null;
 		}
 		fr = 0;
 	}

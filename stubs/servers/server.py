@@ -45,7 +45,7 @@ class Handler(BaseHTTPRequestHandler):
             os.makedirs(reports, exist_ok=True)
             number = len(os.listdir(reports)) + 1
             with open(os.path.join(reports, "report-%d.xml" % number), "w") as f:
-                f.write(body.split("=", 1)[1] if body.startswith("xmlData=") else body)
+                f.write(parse_qs(body).get("xmlData", [""])[0])
             answer = "OK"
         else:
             self.send_error(404)

@@ -103,10 +103,9 @@ namespace PrivaZa
             {
                 if (File.Exists(this.errorsFilePath))
                 {
-                    // The body is a single form field, and its XML is sent without URL-encoding or
-                    // escaping of product, version or e-mail.
-                    dataToPost = "xmlData=";
-                    dataToPost += "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
+                    // The body is a single form field holding the URL-encoded XML; product, version
+                    // and e-mail go into the XML unescaped.
+                    dataToPost = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>";
                     dataToPost += "<PrivaZa>";
                     dataToPost += "<product>" + productName + "</product>";
                     dataToPost += "<version>" + productVersion + "</version>";
@@ -131,7 +130,7 @@ namespace PrivaZa
                     // posting.
                     if (this.internetConnexionExists())
                     {
-                        this.httpPost("http://www.reports.example/support/logs_reports.php", dataToPost);
+                        this.httpPost("http://www.reports.example/support/logs_reports.php", "xmlData=" + WebUtility.UrlEncode(dataToPost));
                     }
                 }
             }
@@ -165,9 +164,7 @@ namespace PrivaZa
             req.ContentType = "application/x-www-form-urlencoded";
             req.Method = "POST";
 
-            // The body is first reduced to ASCII, so any non-ASCII character in the log is lost
-            // before the UTF-8 conversion.
-            Byte[] bytes = Encoding.Convert(Encoding.Default, Encoding.UTF8, Encoding.ASCII.GetBytes(parameters));
+            Byte[] bytes = Encoding.UTF8.GetBytes(parameters);
 
             Stream os = null;
 

@@ -183,7 +183,7 @@ namespace TuneAid
                 // A player's iTunesDB is read from a copy in the temp folder, as a phone's is.
                 if (!isiPhoneOrTouch && File.Exists(iPodDBFilePath))
                 {
-                    tmpiTunesDBFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+                    tmpiTunesDBFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
                     File.Copy(iPodDBFilePath, tmpiTunesDBFilePath, true);
                 }
 

@@ -602,21 +602,21 @@ namespace TuneAid
 
                         // Create temp local files
 
-                        tmpiTunesDBFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetTempFileName()); // must delete file first
+                        tmpiTunesDBFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()); // must delete file first
                         // File.Delete does nothing when the file is absent, so this only removes a
                         // leftover file with the same name.
                         File.Delete(tmpiTunesDBFilePath);
                         itdbFilePath = convertStringToUTF8Chars(tmpiTunesDBFilePath);
                         
-                        tmpiPodDBLibraryFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetTempFileName()); // must delete file first
+                        tmpiPodDBLibraryFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()); // must delete file first
                         File.Delete(tmpiPodDBLibraryFilePath);
                         libraryFilePath = convertStringToUTF8Chars(tmpiPodDBLibraryFilePath);
                         
-                        tmpiPodDBDynamicFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetTempFileName()); // must delete file first
+                        tmpiPodDBDynamicFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()); // must delete file first
                         File.Delete(tmpiPodDBDynamicFilePath);
                         dynamicFilePath = convertStringToUTF8Chars(tmpiPodDBDynamicFilePath);
 
-                        tmpiPodDBLocationFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetTempFileName()); // must delete file first
+                        tmpiPodDBLocationFilePath = tmpFolder + "\\" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()); // must delete file first
                         File.Delete(tmpiPodDBLocationFilePath);
                         locationFilePath = convertStringToUTF8Chars(tmpiPodDBLocationFilePath);
 
@@ -816,6 +816,7 @@ namespace TuneAid
         /// &lt;drive&gt;:\iPod_Control\Music, including subfolders, reading tags from each one. Row
         /// ids are 1-based positions in that list. For phones the table is just emptied, and the
         /// run still ends with "Finished". totalTracks counts every file found, whatever its type.
+        /// A folder or file that can't be read is reported, and the run ends there.
         /// </summary>
         public void parseAllTracksFilesOnDevice()
         {
@@ -830,22 +831,31 @@ namespace TuneAid
 
             taData.Tables["DeviceTracks"].Clear();
 
-            if (!isiPhoneOrTouch)
+            try
             {
-                driveRootDir = driveLetter + ":" + "\\iPod_Control\\Music".Replace('\\', Path.DirectorySeparatorChar);
-                filesArray = Directory.GetFiles(driveRootDir, "*.*", SearchOption.AllDirectories);
-
-                setProgressBarMax(filesArray.Length);
-
-                for (i = 0; i < filesArray.Length; i++)
+                if (!isiPhoneOrTouch)
                 {
-                    music = filesArray[i];
-                    readID3TagsAndAddToDeviceTracks(music, i + 1);
+                    driveRootDir = driveLetter + ":" + "\\iPod_Control\\Music".Replace('\\', Path.DirectorySeparatorChar);
+                    filesArray = Directory.GetFiles(driveRootDir, "*.*", SearchOption.AllDirectories);
 
-                    setProgressBarNextStep();
+                    setProgressBarMax(filesArray.Length);
+
+                    for (i = 0; i < filesArray.Length; i++)
+                    {
+                        music = filesArray[i];
+                        readID3TagsAndAddToDeviceTracks(music, i + 1);
+
+                        setProgressBarNextStep();
+                    }
+
+                    totalTracks = filesArray.Length;
                 }
-
-                totalTracks = filesArray.Length;
+            }
+            catch (Exception eTmp)
+            {
+                // No player at the drive letter, or one unplugged during the read.
+                errorOccured("Hard Recovery", "TuneAid couldn't read the music files of your iPod.", "Hard Recovery", eTmp.Message + " :: " + eTmp.StackTrace, false, false);
+                return;
             }
 
             setCopyingStatus("Finished");
@@ -1268,10 +1278,10 @@ namespace TuneAid
         }
 
         /// <summary>
-        /// Central error path, callable from any thread. It always writes the local log. It sends
-        /// the log only when sendLog is set and the user allows debugging reports. It shows a box
-        /// unless hideMsg is set. Null device fields appear as empty text because string
-        /// concatenation turns null into "".
+        /// Central error path, callable from any thread. It writes the local log. It sends the log
+        /// only when sendLog is set and the user allows debugging reports. It shows a box unless
+        /// hideMsg is set. Null device fields appear as empty text because string concatenation
+        /// turns null into "". At startup the log, the settings or the window may not exist yet.
         /// </summary>
         public void errorOccured(string title, string message, string errorContext, string errorDescription, bool hideMsg, bool sendLog)
         {
@@ -1280,9 +1290,9 @@ namespace TuneAid
 
             errorDetails = "OS:" + Environment.OSVersion.ToString() + "\r\n" + "Version:" + Environment.Version.ToString() + "\r\n" + "CurrentDirectory:" + Environment.CurrentDirectory + "\r\n" + "SystemDirectory:" + Environment.SystemDirectory + "\r\n" + "CPUs:" + Environment.ProcessorCount.ToString() + "\r\n" + "Device:" + detectedDevice + "\r\n" + "DeviceMediaPath:" + deviceMediaPath + "\r\n" + "DeviceDriveLetter:" + driveLetter + "\r\n" + "iTunesInstalled:" + isiTunesInstalled.ToString() + "\r\n" + "CopyType:" + copyTracksType.ToString();
 
-            taErrorLog.writeLog(title, message, errorContext + " : " + errorDescription, errorDetails);
+            taErrorLog?.writeLog(title, message, errorContext + " : " + errorDescription, errorDetails);
 
-            if (sendLog)
+            if (sendLog && taSettings != null)
             {
                 if (Convert.ToBoolean(taSettings.getSetting("sendDebuggingInfosToPrivaZa")))
                 {
@@ -1292,7 +1302,10 @@ namespace TuneAid
             
             if (!hideMsg)
             {
-                openMsgBox(message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (taWin == null)
+                    MessageBox.Show(message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                else
+                    openMsgBox(message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -1634,7 +1647,7 @@ namespace TuneAid
                                     // attempts in all.
                                     Thread.Sleep(200);
 
-                                    if (iPodTrackCount - 1 > -1)
+                                    if (iPodTrackCount - 1 > 0)
                                     {
                                         iPDB->number_of_playlists = iPDB->number_of_playlists - 1; 
                                         iPodTrackCount = iPodTrackCount - 1;
@@ -1783,7 +1796,7 @@ namespace TuneAid
                                 {
                                     Thread.Sleep(200);
 
-                                    if (iPodTrackCount - 1 > -1)
+                                    if (iPodTrackCount - 1 > 0)
                                     {
                                         iPodTrackCount = iPodTrackCount - 1;
                                     }
@@ -2336,10 +2349,10 @@ namespace TuneAid
                             tmpStrD = formatStringForFileSystem(tmpStrD);
 
                             // A title that cleans up to nothing gets a random name taken from
-                            // Path.GetTempFileName.
+                            // Path.GetRandomFileName.
                             if (tmpStrD.Equals(""))
                             {
-                                tmpStrD = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+                                tmpStrD = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
                             }
 
 
@@ -2837,7 +2850,7 @@ namespace TuneAid
 
                     for (i = 0; i < pis.Length; i++)
                     {
-                        System.IntPtr tmpIntHWND = pis[0].MainWindowHandle;
+                        System.IntPtr tmpIntHWND = pis[i].MainWindowHandle;
                         hwiTunes = (HWND__*)tmpIntHWND.ToInt64();
 
                         showiTunesWindow(false);
@@ -2929,11 +2942,11 @@ namespace TuneAid
 
             str = str.Trim();
 
-            if (str.IndexOfAny(Path.GetInvalidPathChars()) > 0)
+            if (str.IndexOfAny(Path.GetInvalidPathChars()) > -1)
             {
                 return "";
             }
-            else if (str.IndexOfAny(Path.GetInvalidFileNameChars()) > 0)
+            else if (str.IndexOfAny(Path.GetInvalidFileNameChars()) > -1)
             {
                 return "";
             }
