@@ -40,7 +40,7 @@ case "${1:-}" in
         build
         display
         hosts
-        export TUNEAID_ITUNES="$(dirname "$itunes")" TUNEAID_SERVER="$root/stubs/servers/server.py" TUNEAID_BIN="$root/002_PrivaZa/bin/Release/net48"
+        export TUNEAID_ITUNES="$(dirname "$itunes")" TUNEAID_SERVER="$root/stubs/servers/server.py" TUNEAID_BIN="$root/TuneAid/bin/Release/net48"
         export TUNEAID_PHONE="${TMPDIR:-/tmp}/tuneaid-tests/phone/iPhone"
         mkdir -p "${TMPDIR:-/tmp}/tuneaid-tests"
         cd "${TMPDIR:-/tmp}/tuneaid-tests"
@@ -64,7 +64,7 @@ case "${1:-}" in
         export TUNEAID_PHONE="${TUNEAID_PHONE:-$HOME/iPhone}"
         data="${TUNEAID_SERVER_DATA:-$HOME/.local/share/tuneaid-servers}"
         pgrep -f "stubs/servers/server.py" >/dev/null || (python3 "$root/stubs/servers/server.py" "$data" >/dev/null 2>&1 &)
-        exec "$root/002_PrivaZa/bin/Release/net48/TuneAid" "$root/002_PrivaZa/bin/Release/net48/TuneAid.exe"
+        exec "$root/TuneAid/bin/Release/net48/TuneAid" "$root/TuneAid/bin/Release/net48/TuneAid.exe"
         ;;
     *)
         echo "usage: bash build.sh test|start" >&2
