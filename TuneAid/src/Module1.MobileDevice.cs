@@ -9,7 +9,7 @@ internal partial class Module1
 	internal unsafe delegate void DeviceNotificationCallback(am_device_notification_callback_info* info);
 
 	// The wrapper the device library's notifications act on, and the callback it was given.
-	internal unsafe static MobileDeviceWrapper* mt;
+	internal unsafe static MobileDeviceWrapper* notificationWrapper;
 
 	internal static DeviceNotificationCallback notificationCallback;
 
@@ -18,7 +18,7 @@ internal partial class Module1
 	/// service the flag at offset 35 asks for. Only a device that was not connected before is
 	/// announced with "Connected"; a restart of the AFC link is not.
 	/// </summary>
-	internal unsafe static void bes(MobileDeviceWrapper* c)
+	internal unsafe static void ConnectDevice(MobileDeviceWrapper* c)
 	{
 		am_device* device = *(am_device**)c;
 		bool connecting = !IsDeviceConnected(c);
@@ -59,7 +59,7 @@ internal partial class Module1
 	/// callback hears "Disconnected". With doKnock the device itself is told, which needs it to be
 	/// still there.
 	/// </summary>
-	internal unsafe static void bey(MobileDeviceWrapper* c, bool doKnock)
+	internal unsafe static void SetDisconnected(MobileDeviceWrapper* c, bool doKnock)
 	{
 		if (doKnock && *(am_device**)c != null)
 		{
@@ -74,7 +74,7 @@ internal partial class Module1
 	/// <summary>
 	/// Forgets the AFC link, which the caller has closed or lost.
 	/// </summary>
-	internal unsafe static void bfa(MobileDeviceWrapper* c, bool fireCallback)
+	internal unsafe static void SetAfcDisconnected(MobileDeviceWrapper* c, bool fireCallback)
 	{
 		*((byte*)c + 33) = 0;
 		*(afc_connection**)((byte*)c + 40) = null;
@@ -105,7 +105,7 @@ internal partial class Module1
 		memset(c, 0, (uint)sizeof(MobileDeviceWrapper));
 		*(IntPtr*)((byte*)c + 8) = Marshal.GetFunctionPointerForDelegate(callback);
 		SetEnabled(c, enable: true);
-		mt = c;
+		notificationWrapper = c;
 		notificationCallback = deviceNotificationCallback;
 		AMDeviceNotificationSubscribe(notificationCallback, 0u, 0u, 0u, (void**)((byte*)c + 16));
 		return c;

@@ -1,8 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 
-namespace b
+namespace CrtImplementationDetails
 {
     public static class Progress
     {
@@ -28,7 +28,7 @@ namespace b
     public struct LanguageSupport { }
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    public struct f { }
+    public struct MessageHandle { }
 
     public class ThisModule { }
 }
@@ -41,62 +41,62 @@ internal partial class Module1
     internal static uint __native_dllmain_reason = uint.MaxValue;
     internal static uint __native_vcclrit_reason = uint.MaxValue;
     internal static __enative_startup_state __native_startup_state;
-    // df: the app domain's globals are set up; dh: the process' native globals are; dl: the C
-    // runtime must be shut down on exit; di: app domains that loaded the module.
-    internal static bool df;
-    internal static bool dh;
-    internal static bool dl;
-    internal static int di;
-    // The process exit list: du its first entry, dv one past its last, dt its capacity.
-    internal unsafe static delegate* <void>* du;
-    internal unsafe static delegate* <void>* dv;
-    internal static uint dt;
+    // Whether the app domain's globals and the process' native globals are set up, whether the C
+    // runtime must be shut down on exit, and how many app domains loaded the module.
+    internal static bool appDomainInitialized;
+    internal static bool nativeInitialized;
+    internal static bool shutdownCrtOnExit;
+    internal static int appDomainCount;
+    // The process exit list: its first entry, one past its last, and its capacity.
+    internal unsafe static delegate* <void>* __onexitbegin_m;
+    internal unsafe static delegate* <void>* __onexitend_m;
+    internal static uint __exit_list_size;
     // The result of the last fetch from the phone library.
-    internal static int fr;
+    internal static int lastFetchResult;
 
-    internal static bool bce()
+    internal static bool IsPerAppDomainPending()
     {
         return perAppDomainProgress != Progress.State.Finished;
     }
 
-    internal static bool bcf()
+    internal static bool IsNativePending()
     {
         return nativeProgress != Progress.State.Finished;
     }
 
-    internal static void bch()
+    internal static void SetDefaultDomain()
     {
         isDefaultDomain = true;
     }
 
-    internal unsafe static void bcv(LanguageSupport* c)
+    internal unsafe static void InitializePerAppDomain(LanguageSupport* c)
     {
         if (AppDomain.CurrentDomain.IsDefaultAppDomain())
         {
             InitializeDefaultDomainStep(c);
         }
         perAppDomainProgress = Progress.State.Finished;
-        df = true;
+        appDomainInitialized = true;
         initialized = 1;
     }
 
-    internal unsafe static void bcy()
+    internal unsafe static void RunNativeExitCallback()
     {
         NativeExitCallback(null);
     }
 
-    internal unsafe static void bdj(object lockObject)
+    internal unsafe static void CreateLockHandle(object lockObject)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(lockObject)).ToPointer();
     }
 
-    internal static object bdk()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return handle == null ? null : ((GCHandle)handle).Target;
     }
 
-    internal unsafe static void bdl()
+    internal unsafe static void FreeLockHandle()
     {
         ValueType handle = GetLockHandle();
         if (handle != null)
@@ -113,7 +113,7 @@ internal partial class Module1
 
     internal unsafe static void _exit_callback()
     {
-        RunExitList(ref du, ref dv);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m);
     }
 
     /// <summary>
@@ -139,7 +139,7 @@ internal partial class Module1
     /// The SHA-1 block step: hashes the 64-byte block at offset 20 into the five state words and
     /// empties the block.
     /// </summary>
-    internal unsafe static void bgp(SHA1* c)
+    internal unsafe static void HashSha1Block(SHA1* c)
     {
         uint* h = (uint*)c;
         byte* block = (byte*)c + 20;

@@ -5,7 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using b;
+using CrtImplementationDetails;
 using TuneAid;
 
 internal partial class Module1
@@ -483,7 +483,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		byte b = (byte)(((bce() && !df) || (bcf() && !dh && __native_startup_state == __enative_startup_state.__uninitialized)) ? 1u : 0u);
+		byte b = (byte)(((IsPerAppDomainPending() && !appDomainInitialized) || (IsNativePending() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized)) ? 1u : 0u);
 		return (byte)((b != 0) ? 1u : 0u) != 0;
 	}
 
@@ -524,14 +524,14 @@ internal partial class Module1
 
 	internal unsafe static void InitializeDefaultDomainStep(LanguageSupport* c)
 	{
-		SetMessage((f*)c, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		bch();
+		SetMessage((MessageHandle*)c, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
 	internal unsafe static void RegisterDomainUnload(LanguageSupport* c)
 	{
-		SetMessage((f*)c, "The C++ module failed to load during registration for the unload events.\n");
+		SetMessage((MessageHandle*)c, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(OnDomainUnload);
 	}
 
@@ -542,18 +542,18 @@ internal partial class Module1
 
 	internal unsafe static int NativeExitCallback(void* cookie)
 	{
-		// Runs the exit callback before clearing any state. _cexit runs only when the flag dl is
-		// set, after which the startup state returns to uninitialized so a later start can
+		// Runs the exit callback before clearing any state. _cexit runs only when shutdownCrtOnExit
+		// is set, after which the startup state returns to uninitialized so a later start can
 		// initialize again.
 		_exit_callback();
-		df = false;
-		if (dl)
+		appDomainInitialized = false;
+		if (shutdownCrtOnExit)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			dl = false;
+			shutdownCrtOnExit = false;
 		}
-		dh = false;
+		nativeInitialized = false;
 		return 0;
 	}
 
@@ -567,11 +567,11 @@ internal partial class Module1
 		{
 			// The decrement is taken before the callbacks run. Only the caller that brings the
 			// count to zero goes on to the final step.
-			bool flag = Interlocked.Decrement(ref di) == 0;
+			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
 			_app_exit_callback();
 			if (flag)
 			{
-				bcy();
+				RunNativeExitCallback();
 			}
 		}
 	}
@@ -582,11 +582,11 @@ internal partial class Module1
 	{
 		try
 		{
-			bool num = Interlocked.Decrement(ref di) == 0;
+			bool num = Interlocked.Decrement(ref appDomainCount) == 0;
 			RunAppExitCallback();
 			if (num)
 			{
-				bcy();
+				RunNativeExitCallback();
 			}
 		}
 		catch (Exception ex)
@@ -605,17 +605,17 @@ internal partial class Module1
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetMessage((f*)c, "The C++ module failed to load.\n");
+			SetMessage((MessageHandle*)c, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 			}
 			finally
 			{
-				Interlocked.Increment(ref di);
+				Interlocked.Increment(ref appDomainCount);
 				flag = true;
 			}
-			bcv(c);
+			InitializePerAppDomain(c);
 		}
 		catch (Exception ex)
 		{
@@ -627,23 +627,23 @@ internal partial class Module1
 			}
 			// The message passed on is the last one stored with SetMessage, which shows the step
 			// that was running when the load failed.
-			ThrowModuleLoadException(GetMessage((f*)c), ex);
+			ThrowModuleLoadException(GetMessage((MessageHandle*)c), ex);
 		}
 	}
 
 	internal unsafe static LanguageSupport* CreateLanguageSupport(LanguageSupport* c)
 	{
-		CreateMessageHandle((f*)c);
+		CreateMessageHandle((MessageHandle*)c);
 		return c;
 	}
 
 	internal unsafe static void DestroyLanguageSupport(LanguageSupport* c)
 	{
-		FreeMessageHandle((f*)c);
+		FreeMessageHandle((MessageHandle*)c);
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static f* CreateMessageHandle(f* c)
+	internal unsafe static MessageHandle* CreateMessageHandle(MessageHandle* c)
 	{
 		// Allocates an empty GCHandle and keeps it as a 32-bit value in the first field of c.
 		// FreeMessageHandle must be called to release it, or the handle leaks.
@@ -653,7 +653,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void FreeMessageHandle(f* c)
+	internal unsafe static void FreeMessageHandle(MessageHandle* c)
 	{
 		IntPtr intPtr = new IntPtr(*(int*)c);
 		GCHandle gCHandle = (GCHandle)intPtr;
@@ -662,7 +662,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static f* SetMessage(f* c, string t)
+	internal unsafe static MessageHandle* SetMessage(MessageHandle* c, string t)
 	{
 		// Stores the text that GetMessage will return if the current step throws. It needs a
 		// handle from CreateMessageHandle.
@@ -672,7 +672,7 @@ internal partial class Module1
 		return c;
 	}
 
-	internal unsafe static string GetMessage(f* c)
+	internal unsafe static string GetMessage(MessageHandle* c)
 	{
 		IntPtr intPtr = new IntPtr(*(int*)c);
 		GCHandle gCHandle = (GCHandle)intPtr;
@@ -696,7 +696,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockInitialized()
 	{
-		byte b = (byte)((bdk() != null) ? 1u : 0u);
+		byte b = (byte)((GetLockObject() != null) ? 1u : 0u);
 		return (byte)((b != 0) ? 1u : 0u) != 0;
 	}
 
@@ -709,7 +709,7 @@ internal partial class Module1
 		{
 			object obj = new object();
 			lockHandle = null;
-			bdj(obj);
+			CreateLockHandle(obj);
 			lockRefCount = 0;
 		}
 		lockRefCount++;
@@ -730,7 +730,7 @@ internal partial class Module1
 		lockRefCount--;
 		if (lockRefCount == 0)
 		{
-			bdl();
+			FreeLockHandle();
 		}
 	}
 
@@ -744,9 +744,9 @@ internal partial class Module1
 			// Allocates 128 bytes, which is room for 32 four-byte entries, matching the capacity
 			// of 32 set below. The begin and end pointers start equal, meaning the list is empty.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			du = (delegate* <void>*)_encode_pointer(intPtr.ToPointer());
-			dv = du;
-			dt = 32u;
+			__onexitbegin_m = (delegate* <void>*)_encode_pointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;
@@ -846,7 +846,7 @@ internal partial class Module1
 			}
 			*(iPodTrack**)((byte*)c + 88) = null;
 		}
-		fr = 0;
+		lastFetchResult = 0;
 	}
 
 	/// <summary>
@@ -880,7 +880,7 @@ internal partial class Module1
 	internal unsafe static iPodPlaylist* FirstPlaylist(iPodDBWrapper* c)
 	{
 		*(long*)((byte*)c + 24) = 0L;
-		return bed(c);
+		return NextPlaylist(c);
 	}
 
 	/// <summary>
@@ -891,7 +891,7 @@ internal partial class Module1
 	{
 		*(long*)((byte*)c + 64) = playlistID;
 		*(long*)((byte*)c + 32) = 0L;
-		return beg(c);
+		return NextTrack(c);
 	}
 
 	/// <summary>
@@ -902,7 +902,7 @@ internal partial class Module1
 	{
 		*(long*)((byte*)c + 64) = playlistID;
 		*(long*)((byte*)c + 32) = 0L;
-		return bej(c);
+		return PlaylistTrackCount(c);
 	}
 
 	/// <summary>
@@ -1010,19 +1010,19 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void deviceNotificationCallback(am_device_notification_callback_info* info)
 	{
-		*(am_device**)mt = *(am_device**)info;
+		*(am_device**)notificationWrapper = *(am_device**)info;
 		// Message code 1 runs the connect path. Code 2 tears down in a fixed order: first the
 		// notification proxy, then the other steps, each with its callback or knock suppressed.
 		// Any other code only records the device pointer.
 		if (*(int*)((byte*)info + 8) == 1)
 		{
-			bes((MobileDeviceWrapper*)mt);
+			ConnectDevice(notificationWrapper);
 		}
 		else if (*(int*)((byte*)info + 8) == 2)
 		{
-			ShutdownNotificationProxy((MobileDeviceWrapper*)mt);
-			bey((MobileDeviceWrapper*)mt, doKnock: false);
-			bfa((MobileDeviceWrapper*)mt, fireCallback: false);
+			ShutdownNotificationProxy(notificationWrapper);
+			SetDisconnected(notificationWrapper, doKnock: false);
+			SetAfcDisconnected(notificationWrapper, fireCallback: false);
 		}
 	}
 
@@ -1044,8 +1044,8 @@ internal partial class Module1
 	internal unsafe static void RestartAfcConnection(MobileDeviceWrapper* c)
 	{
 		AFCConnectionClose(*(afc_connection**)((byte*)c + 40));
-		bfa(c, fireCallback: false);
-		bes(c);
+		SetAfcDisconnected(c, fireCallback: false);
+		ConnectDevice(c);
 	}
 
 	internal unsafe static void UseStandardAfc(MobileDeviceWrapper* c)
@@ -1082,13 +1082,13 @@ internal partial class Module1
 			if (IsAfcConnected(c))
 			{
 				AFCConnectionClose(*(afc_connection**)((byte*)c + 40));
-				bfa(c, fireCallback: false);
+				SetAfcDisconnected(c, fireCallback: false);
 			}
 			AMDeviceDisconnect(*(am_device**)c);
 			AMDeviceStopSession(*(am_device**)c);
 			*((byte*)c + 34) = 0;
 			*(am_device**)c = null;
-			bey(c, doKnock: false);
+			SetDisconnected(c, doKnock: false);
 		}
 	}
 
@@ -1244,7 +1244,7 @@ internal partial class Module1
 			// memcpy would run past the 64-byte buffer.
 			if (*(int*)((byte*)c + 84) == 64)
 			{
-				bgp(c);
+				HashSha1Block(c);
 			}
 		}
 	}

@@ -103,12 +103,12 @@ internal partial class Module1
 	/// The next playlist at the cursor (offset 24), the library's own first, in the playlist the
 	/// wrapper owns; null after the last.
 	/// </summary>
-	internal unsafe static iPodPlaylist* bed(iPodDBWrapper* c)
+	internal unsafe static iPodPlaylist* NextPlaylist(iPodDBWrapper* c)
 	{
 		void* stmt = Prepare(c, "SELECT pid, name FROM container ORDER BY pid = (SELECT primary_container_pid FROM db_info) DESC, ROWID LIMIT 1 OFFSET ?");
 		sqlite3_bind_int64(stmt, 1, *(long*)((byte*)c + 24));
-		fr = sqlite3_step(stmt);
-		if (fr != SQLITE_ROW)
+		lastFetchResult = sqlite3_step(stmt);
+		if (lastFetchResult != SQLITE_ROW)
 		{
 			sqlite3_finalize(stmt);
 			return null;
@@ -129,7 +129,7 @@ internal partial class Module1
 	/// The next track, in play order, of the playlist at offset 64, at the cursor (offset 32), in
 	/// the track the wrapper owns; null after the last. Dates are left in the files' epoch.
 	/// </summary>
-	internal unsafe static iPodTrack* beg(iPodDBWrapper* c)
+	internal unsafe static iPodTrack* NextTrack(iPodDBWrapper* c)
 	{
 		void* stmt = Prepare(c, "SELECT item.pid, item.track_number, item.bpm, item_stats.user_rating, item_stats.play_count_user, item.total_time_ms, location.file_size, location.date_created, item_stats.date_played, item_stats.date_skipped, item.start_time_ms, item.stop_time_ms, item_stats.skip_count_user, "
 			+ "item.title, item.artist, item.album, genre_map.genre, item.comment, item.composer, base_location.path || '/' || location.location, "
@@ -139,8 +139,8 @@ internal partial class Module1
 			+ "WHERE item_to_container.container_pid = ? ORDER BY item_to_container.physical_order LIMIT 1 OFFSET ?");
 		sqlite3_bind_int64(stmt, 1, *(long*)((byte*)c + 64));
 		sqlite3_bind_int64(stmt, 2, *(long*)((byte*)c + 32));
-		fr = sqlite3_step(stmt);
-		if (fr != SQLITE_ROW)
+		lastFetchResult = sqlite3_step(stmt);
+		if (lastFetchResult != SQLITE_ROW)
 		{
 			sqlite3_finalize(stmt);
 			return null;
@@ -172,7 +172,7 @@ internal partial class Module1
 	/// <summary>
 	/// The number of tracks in the playlist at offset 64.
 	/// </summary>
-	internal unsafe static long bej(iPodDBWrapper* c)
+	internal unsafe static long PlaylistTrackCount(iPodDBWrapper* c)
 	{
 		void* stmt = Prepare(c, "SELECT count(*) FROM item_to_container WHERE container_pid = ?");
 		sqlite3_bind_int64(stmt, 1, *(long*)((byte*)c + 64));

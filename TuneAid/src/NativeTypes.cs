@@ -73,9 +73,9 @@ public unsafe struct iPodDBWrapper
 
     public static int itdb_mhsd_playlists_count(iPodDBWrapper* c) => c->number_of_playlists;
     public static iPodPlaylist* itdb_mhsd_playlists_first(iPodDBWrapper* c) => Module1.FirstPlaylist(c);
-    public static iPodPlaylist* itdb_mhsd_playlists_next(iPodDBWrapper* c) => Module1.bed(c);
+    public static iPodPlaylist* itdb_mhsd_playlists_next(iPodDBWrapper* c) => Module1.NextPlaylist(c);
     public static iPodTrack* itdb_mhsd_tracks_first_with_playlist_id(iPodDBWrapper* c, long playlistID) => Module1.FirstTrack(c, playlistID);
-    public static iPodTrack* itdb_mhsd_tracks_next_with_playlist_id(iPodDBWrapper* c) => Module1.beg(c);
+    public static iPodTrack* itdb_mhsd_tracks_next_with_playlist_id(iPodDBWrapper* c) => Module1.NextTrack(c);
     public static void deleteWrapper(iPodDBWrapper* c, uint e) => Module1.DestroyDatabase(c, e);
 
     public static void itdb_free(_Itdb_iTunesDB* itdb) => Module1.itdb_free(itdb);
