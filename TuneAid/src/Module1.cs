@@ -450,24 +450,22 @@ internal partial class Module1
 	public unsafe static extern int SetDllDirectoryW(char* p0);
 
 	/// <summary>
-	/// Reports whether the native load path is acceptable. If either reason is unset, the load is
-	/// valid. Otherwise it is valid only when the DllMain reason is neither 1 nor 0.
+	/// Reports whether the native load path is acceptable. With the DllMain reason unset or the
+	/// vcclrit reason set, the load is valid. Otherwise it is valid only when the DllMain reason is
+	/// neither 1 nor 0.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsNativeLoadValid()
 	{
-		byte b = (byte)(((__native_dllmain_reason != uint.MaxValue) ? true : false) ? 1u : 0u);
-		if (b == 0)
+		if (__native_dllmain_reason == uint.MaxValue)
 		{
 			return true;
 		}
-		byte b2 = (byte)(((__native_vcclrit_reason != uint.MaxValue) ? true : false) ? 1u : 0u);
-		if (b2 != 0)
+		if (__native_vcclrit_reason != uint.MaxValue)
 		{
 			return true;
 		}
-		byte b3 = (byte)((((byte)(((__native_dllmain_reason == 1) ? true : false) ? 1u : 0u) == 0 && (byte)(((__native_dllmain_reason == 0) ? true : false) ? 1u : 0u) == 0) ? 1 : 0));
-		return (byte)((b3 != 0) ? 1u : 0u) != 0;
+		return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
 	}
 
 	/// <summary>
@@ -476,15 +474,14 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int KeepAliveCallback(void* cookie)
 	{
-		GC.KeepAlive((object)int.MaxValue);
+		GC.KeepAlive(int.MaxValue);
 		return 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		byte b = (byte)(((IsPerAppDomainPending() && !appDomainInitialized) || (IsNativePending() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized)) ? 1u : 0u);
-		return (byte)((b != 0) ? 1u : 0u) != 0;
+		return (IsPerAppDomainPending() && !appDomainInitialized) || (IsNativePending() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	internal static void ResetInitialized()
@@ -567,9 +564,9 @@ internal partial class Module1
 		{
 			// The decrement is taken before the callbacks run. Only the caller that brings the
 			// count to zero goes on to the final step.
-			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
+			bool lastAppDomain = Interlocked.Decrement(ref appDomainCount) == 0;
 			_app_exit_callback();
-			if (flag)
+			if (lastAppDomain)
 			{
 				RunNativeExitCallback();
 			}
@@ -582,9 +579,9 @@ internal partial class Module1
 	{
 		try
 		{
-			bool num = Interlocked.Decrement(ref appDomainCount) == 0;
+			bool lastAppDomain = Interlocked.Decrement(ref appDomainCount) == 0;
 			RunAppExitCallback();
-			if (num)
+			if (lastAppDomain)
 			{
 				RunNativeExitCallback();
 			}
@@ -599,9 +596,9 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static void InitializeModule(LanguageSupport* c)
 	{
-		// flag records whether the increment really happened. Cleanup then decrements only what
-		// was counted, even when an exception interrupts partway.
-		bool flag = false;
+		// counted records whether the increment really happened. Cleanup then decrements only
+		// what was counted, even when an exception interrupts partway.
+		bool counted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
@@ -613,7 +610,7 @@ internal partial class Module1
 			finally
 			{
 				Interlocked.Increment(ref appDomainCount);
-				flag = true;
+				counted = true;
 			}
 			InitializePerAppDomain(c);
 		}
@@ -621,7 +618,7 @@ internal partial class Module1
 		{
 			// Undo the count before rethrowing, so a failed load does not leave the counter too
 			// high.
-			if (flag)
+			if (counted)
 			{
 				CleanupAfterLoadFailure(c, ex);
 			}
@@ -647,17 +644,14 @@ internal partial class Module1
 	{
 		// Allocates an empty GCHandle and keeps it as a 32-bit value in the first field of c.
 		// FreeMessageHandle must be called to release it, or the handle leaks.
-		IntPtr intPtr = GCHandle.ToIntPtr(GCHandle.Alloc(null));
-		*(int*)c = (int)intPtr;
+		*(int*)c = (int)GCHandle.ToIntPtr(GCHandle.Alloc(null));
 		return c;
 	}
 
 	[DebuggerStepThrough]
 	internal unsafe static void FreeMessageHandle(MessageHandle* c)
 	{
-		IntPtr intPtr = new IntPtr(*(int*)c);
-		GCHandle gCHandle = (GCHandle)intPtr;
-		gCHandle.Free();
+		GCHandle.FromIntPtr(new IntPtr(*(int*)c)).Free();
 		*(int*)c = 0;
 	}
 
@@ -666,17 +660,14 @@ internal partial class Module1
 	{
 		// Stores the text that GetMessage will return if the current step throws. It needs a
 		// handle from CreateMessageHandle.
-		IntPtr intPtr = new IntPtr(*(int*)c);
-		GCHandle gCHandle = (GCHandle)intPtr;
-		gCHandle.Target = t;
+		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*)c));
+		handle.Target = t;
 		return c;
 	}
 
 	internal unsafe static string GetMessage(MessageHandle* c)
 	{
-		IntPtr intPtr = new IntPtr(*(int*)c);
-		GCHandle gCHandle = (GCHandle)intPtr;
-		return (string)gCHandle.Target;
+		return (string)GCHandle.FromIntPtr(new IntPtr(*(int*)c)).Target;
 	}
 
 	[DebuggerStepThrough]
@@ -686,8 +677,7 @@ internal partial class Module1
 		// boxed handle.
 		if (lockHandle != null)
 		{
-			IntPtr intPtr = new IntPtr(lockHandle);
-			return (ValueType)GCHandle.FromIntPtr(intPtr);
+			return GCHandle.FromIntPtr(new IntPtr(lockHandle));
 		}
 		return null;
 	}
@@ -696,8 +686,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockInitialized()
 	{
-		byte b = (byte)((GetLockObject() != null) ? 1u : 0u);
-		return (byte)((b != 0) ? 1u : 0u) != 0;
+		return GetLockObject() != null;
 	}
 
 	[DebuggerStepThrough]
@@ -707,9 +696,8 @@ internal partial class Module1
 		// adds one reference and must later call ReleaseLockReference.
 		if (!IsLockInitialized())
 		{
-			object obj = new object();
 			lockHandle = null;
-			CreateLockHandle(obj);
+			CreateLockHandle(new object());
 			lockRefCount = 0;
 		}
 		lockRefCount++;
@@ -737,9 +725,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (EnsureLock() == flag)
+		if (EnsureLock())
 		{
 			// Allocates 128 bytes, which is room for 32 four-byte entries, matching the capacity
 			// of 32 set below. The begin and end pointers start equal, meaning the list is empty.
@@ -755,8 +742,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (EnsureLock() == flag)
+		if (EnsureLock())
 		{
 			// Same layout as _initatexit_m: 128 bytes for 32 entries, an empty list, and pointers
 			// stored in encoded form. This method returns 1 even if the lock could not be set up.
@@ -830,20 +816,12 @@ internal partial class Module1
 		*(long*)((byte*)c + 64) = 0L;
 		if (*(iPodPlaylist**)((byte*)c + 80) != null)
 		{
-			iPodPlaylist* ptr = *(iPodPlaylist**)((byte*)c + 80);
-			if (ptr != null)
-			{
-				DestroyPlaylist(ptr, 1u);
-			}
+			DestroyPlaylist(*(iPodPlaylist**)((byte*)c + 80), 1u);
 			*(iPodPlaylist**)((byte*)c + 80) = null;
 		}
 		if (*(iPodTrack**)((byte*)c + 88) != null)
 		{
-			iPodTrack* ptr2 = *(iPodTrack**)((byte*)c + 88);
-			if (ptr2 != null)
-			{
-				DestroyTrack(ptr2, 1u);
-			}
+			DestroyTrack(*(iPodTrack**)((byte*)c + 88), 1u);
 			*(iPodTrack**)((byte*)c + 88) = null;
 		}
 		lastFetchResult = 0;
@@ -1095,8 +1073,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsDeviceConnected(MobileDeviceWrapper* c)
 	{
-		byte b = *((byte*)c + 32);
-		return b != 0;
+		return *((byte*)c + 32) != 0;
 	}
 
 	internal unsafe static void SetEnabled(MobileDeviceWrapper* c, [MarshalAs(UnmanagedType.U1)] bool enable)
@@ -1118,8 +1095,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsAfcConnected(MobileDeviceWrapper* c)
 	{
-		byte b = *((byte*)c + 33);
-		return b != 0;
+		return *((byte*)c + 33) != 0;
 	}
 
 	internal unsafe static void SetPendingFlag(MobileDeviceWrapper* c)
@@ -1130,15 +1106,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsSessionActive(MobileDeviceWrapper* c)
 	{
-		byte b = *((byte*)c + 34);
-		return b != 0;
+		return *((byte*)c + 34) != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsAlternateAfc(MobileDeviceWrapper* c)
 	{
-		byte b = *((byte*)c + 35);
-		return b != 0;
+		return *((byte*)c + 35) != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1151,8 +1125,7 @@ internal partial class Module1
 		num = MultiByteToWideChar(65001u, 0u, src, -1, *dest, num);
 		// A second conversion result of zero means failure. In that case *dest still points to the
 		// allocated buffer.
-		byte b = (byte)((num > 0) ? 1u : 0u);
-		return (byte)((b != 0) ? 1u : 0u) != 0;
+		return num > 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1163,8 +1136,7 @@ internal partial class Module1
 		int num = WideCharToMultiByte(65001u, 0u, src, -1, null, 0, null, null);
 		*dest = (sbyte*)malloc((uint)num);
 		num = WideCharToMultiByte(65001u, 0u, src, -1, *dest, num, null, null);
-		byte b = (byte)((num > 0) ? 1u : 0u);
-		return (byte)((b != 0) ? 1u : 0u) != 0;
+		return num > 0;
 	}
 
 	internal static uint RotateLeft(uint x, int bits)
@@ -1180,10 +1152,10 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void WriteUInt32BigEndian(byte* @byte, uint num)
 	{
-		*(sbyte*)@byte = (sbyte)(num >> 24);
-		*((byte*)@byte + 1) = (byte)(num >> 16);
-		*((byte*)@byte + 2) = (byte)(num >> 8);
-		*((byte*)@byte + 3) = (byte)num;
+		*@byte = (byte)(num >> 24);
+		*(@byte + 1) = (byte)(num >> 16);
+		*(@byte + 2) = (byte)(num >> 8);
+		*(@byte + 3) = (byte)num;
 	}
 
 	/// <summary>
@@ -1234,12 +1206,12 @@ internal partial class Module1
 		{
 			// This is the space left in the current 64-byte block. For example, with 40 bytes
 			// already buffered, 24 more fit; a 100-byte call copies 24, then 64, then 12.
-			int num2 = 64 - *(int*)((byte*)c + 84);
-			int num3 = (int)((num < num2) ? ((uint)num) : ((uint)num2));
-			memcpy((byte*)c + 20 + *(int*)((byte*)c + 84), data, (uint)num3);
-			num -= num3;
-			data += num3;
-			*(int*)((byte*)c + 84) = *(int*)((byte*)c + 84) + num3;
+			int space = 64 - *(int*)((byte*)c + 84);
+			int count = num < space ? num : space;
+			memcpy((byte*)c + 20 + *(int*)((byte*)c + 84), data, (uint)count);
+			num -= count;
+			data += count;
+			*(int*)((byte*)c + 84) = *(int*)((byte*)c + 84) + count;
 			// A full block is handed off and the buffered count must restart, otherwise the next
 			// memcpy would run past the 64-byte buffer.
 			if (*(int*)((byte*)c + 84) == 64)
@@ -1256,15 +1228,14 @@ internal partial class Module1
 	[STAThread]
 	internal static int Main(string[] args)
 	{
-		int result = 0;
-		Process[] array = null;
+		Process[] processes = null;
 		TuneAidHandler tuneAidHandler = null;
 		System.Windows.Forms.Application.EnableVisualStyles();
 		System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(defaultValue: false);
 		// The process check is by name, so a renamed copy of the program would not count toward
 		// the single-instance rule.
-		array = Process.GetProcessesByName("TuneAid");
-		if (array.Length == 1)
+		processes = Process.GetProcessesByName("TuneAid");
+		if (processes.Length == 1)
 		{
 			tuneAidHandler = new TuneAidHandler();
 			// The handler may fail to build its window or may already have disposed it. Running a
@@ -1275,8 +1246,7 @@ internal partial class Module1
 				System.Windows.Forms.Application.Run(tuneAidHandler.taWin);
 			}
 		}
-		result = 0;
-		return result;
+		return 0;
 	}
 
 	/// <summary>
