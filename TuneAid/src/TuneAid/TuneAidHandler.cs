@@ -2036,7 +2036,7 @@ namespace TuneAid
             bool isDuplicatedInITunes = false;
 
             bool iTunesDontCopyFilesToComputerBoolean = false;
-            bool isTransferFromiOvice = false;
+            bool isTransferFromiPodDrive = false;
             bool isDirectFromDrive = false;
 
             iTunesLib.IITTrack iTunesTrack = null;
@@ -2198,16 +2198,16 @@ namespace TuneAid
 
                     isCopyToITunesOrFolderWanted = isCopyToDestFolderRequired();
 
-                    // isTransferFromiOvice is true whenever the source is not a phone.
+                    // isTransferFromiPodDrive is true whenever the source is not a phone.
                     // isCopyToITunesOrFolderWanted, computed just above, decides whether files are
                     // written to destinationFolder.
-                    isTransferFromiOvice = !isiPhoneOrTouch;
+                    isTransferFromiPodDrive = !isiPhoneOrTouch;
                     // Phone tracks are staged temporarily only when no destination copy is needed.
                     isMemberOfDevice = isiPhoneOrTouch && !isCopyToITunesOrFolderWanted;
 
                     // Direct mode needs both a drive-mounted source and the "don't copy files to
                     // computer" setting.
-                    isDirectFromDrive = isTransferFromiOvice && iTunesDontCopyFilesToComputerBoolean;
+                    isDirectFromDrive = isTransferFromiPodDrive && iTunesDontCopyFilesToComputerBoolean;
 
                     if (tracksSelection == 0)
                     {
@@ -2434,7 +2434,7 @@ namespace TuneAid
                                 dtmpStr = tmpFolder;
                                 dtmpStr += "\\" + formatStringForFileSystem(tmpStrD) + trackExt;
                             }
-                            else if (isTransferFromiOvice)
+                            else if (isTransferFromiPodDrive)
                             {
                                 // In direct mode iTunes gets the file on the player drive itself.
                                 // "E" plus "/iPod_Control/Music/F01/X.mp3" gives
