@@ -92,16 +92,15 @@ internal partial class Module1
 
     internal static object GetLockObject()
     {
-        ValueType handle = GetLockHandle();
-        return handle == null ? null : ((GCHandle)handle).Target;
+        return GetLockHandle()?.Target;
     }
 
     internal unsafe static void FreeLockHandle()
     {
-        ValueType handle = GetLockHandle();
+        GCHandle? handle = GetLockHandle();
         if (handle != null)
         {
-            ((GCHandle)handle).Free();
+            handle.Value.Free();
             lockHandle = null;
         }
     }

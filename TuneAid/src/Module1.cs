@@ -671,10 +671,10 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static ValueType GetLockHandle()
+	internal unsafe static GCHandle? GetLockHandle()
 	{
 		// A null pointer means no lock was ever created, and the method returns null instead of a
-		// boxed handle.
+		// handle.
 		if (lockHandle != null)
 		{
 			return GCHandle.FromIntPtr(new IntPtr(lockHandle));

@@ -10,10 +10,10 @@ namespace TuneAid
     public partial class TuneAidCheckForUpdate : Form
     {
         private TuneAidHandler handler = null;
-        public ValueType messageID;
+        public int messageID;
         public string downloadURL;
 
-        public TuneAidCheckForUpdate(TuneAidHandler handler, ValueType messageID, string message, string downloadURL)
+        public TuneAidCheckForUpdate(TuneAidHandler handler, int messageID, string message, string downloadURL)
         {
             this.handler = handler;
             this.messageID = messageID;

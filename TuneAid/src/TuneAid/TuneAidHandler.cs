@@ -1186,7 +1186,7 @@ namespace TuneAid
         /// The window is modal and owned by taWin. A form shown with ShowDialog is not disposed
         /// when closed, hence the Dispose after it returns.
         /// </summary>
-        public void openCheckForUpdateWin(ValueType messageID, string message, string downloadURL)
+        public void openCheckForUpdateWin(int messageID, string message, string downloadURL)
         {
             taCheckForUpdate = new TuneAidCheckForUpdate(this, messageID, message, downloadURL);
             taCheckForUpdate.ShowDialog(taWin);
@@ -2024,7 +2024,7 @@ namespace TuneAid
             string trackName = null;
             string trackArtist = null;
             string trackAlbum = null;
-            ValueType trackDuration;
+            long trackDuration;
 
             string trackPath = null;
             string trackExt = null;
@@ -3012,11 +3012,11 @@ namespace TuneAid
         /// Takes seconds since 1970-01-01, applies no time zone and leaves Kind as Unspecified. An
         /// input of 86,400 gives the second day of 1970.
         /// </summary>
-        private ValueType convertTime_tToDateTime(long orgTime)
+        private DateTime convertTime_tToDateTime(long orgTime)
         {
             DateTime dt = new DateTime(1970, 1, 1);
 
-            return dt.AddSeconds((double)orgTime);
+            return dt.AddSeconds(orgTime);
         }
 
         public void Dispose()

@@ -14,9 +14,9 @@ namespace TuneAid
         /// True when the iTunes library read by getTracksFromiTunes holds a track of that name and
         /// length: the device's length is in milliseconds, iTunes' in seconds.
         /// </summary>
-        private bool checkIfTrackExistIniTunes(long deviceTrackId, string name, ValueType duration)
+        private bool checkIfTrackExistIniTunes(long deviceTrackId, string name, long duration)
         {
-            double seconds = Convert.ToInt64(duration) / 1000.0;
+            double seconds = duration / 1000.0;
 
             if (!iTunesCheckForDuplicates)
             {
